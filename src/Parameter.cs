@@ -1,0 +1,142 @@
+using System.Data.SqlClient;
+
+using System.Data;
+using system = System;
+
+namespace Mellaria
+{
+
+  namespace SAF
+  {
+
+    namespace SAFSQLClient
+    {
+
+      /// <summary>
+      /// Thin wrapper around a SqlParameter, using ADO-style direction and type enums.
+      /// </summary>
+      [system.Serializable()]
+      public class Parameter
+      {
+        #region Private Data
+        internal SqlParameter param;
+        #endregion
+
+        #region Properties
+        public string Name
+        {
+          get
+          {
+            return this.param.ParameterName;
+          }
+          set
+          {
+            this.param.ParameterName = value;
+          }
+        }
+
+        public object Value
+        {
+          get
+          {
+            return this.param.Value;
+          }
+        }
+
+        public DirectionEnum Direction
+        {
+          get
+          {
+            // Direct casts assume DirectionEnum uses the same numeric values as
+            // ParameterDirection.
+            return (DirectionEnum)this.param.Direction;
+          }
+          set
+          {
+            this.param.Direction = (ParameterDirection)value;
+          }
+        }
+
+        public TypeEnum Type
+        {
+          get
+          {
+            // This getter casts SqlDbType straight back to TypeEnum without the toSqlDbType
+            // mapping, so the value read back can differ from the value that was set.
+            return (TypeEnum)this.param.SqlDbType;
+          }
+          set
+          {
+            this.param.SqlDbType = this.toSqlDbType(value);
+            // Decimal gets a fixed precision of 19 and scale of 5, so values needing more digits
+            // or more decimal places will not fit.
+            if (this.param.SqlDbType == SqlDbType.Decimal)
+            {
+              this.param.Precision = 19;
+              this.param.Scale = 5;
+            }
+          }
+        }
+
+        public int Size
+        {
+          get
+          {
+            return this.param.Size;
+          }
+          set
+          {
+            this.param.Size = value;
+          }
+        }
+
+        internal SqlParameter SqlParameter
+        {
+          get
+          {
+            return this.param;
+          }
+        }
+        #endregion
+
+        #region Utils
+        internal SqlDbType toSqlDbType(TypeEnum t)
+        {
+          switch (t)
+          {
+            case TypeEnum.adInteger:
+              return SqlDbType.Int;
+            case TypeEnum.adDouble:
+              return SqlDbType.Float;
+            case TypeEnum.adCurrency:
+              return SqlDbType.Money;
+            case TypeEnum.adDate:
+              return SqlDbType.DateTime;
+            case TypeEnum.adTinyInt:
+            case TypeEnum.adUnsignedTinyInt:
+              return SqlDbType.TinyInt;
+            case TypeEnum.adGUID:
+              return SqlDbType.UniqueIdentifier;
+            case TypeEnum.adNumeric:
+              return SqlDbType.Decimal;
+            case TypeEnum.adDBTimeStamp:
+              return SqlDbType.Timestamp;
+            case TypeEnum.adVarChar:
+              return SqlDbType.VarChar;
+            case TypeEnum.adVarWChar:
+              return SqlDbType.NVarChar;
+            case TypeEnum.adLongVarWChar:
+              return SqlDbType.NText;
+            case TypeEnum.adVarBinary:
+              return SqlDbType.VarBinary;
+            default:
+              // Any type not listed falls back to NVarChar instead of failing.
+              return SqlDbType.NVarChar;
+          }
+        }
+        #endregion
+      }
+
+    }
+  }
+}
