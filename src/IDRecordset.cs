@@ -22,6 +22,26 @@ namespace Mellaria
       [system.Serializable()]
       public class IDRecordset : IRecordset, system.IDisposable
       {
+        /// <summary>
+        /// Loads the first column of the query's rows as IDs, on a connection of its own.
+        /// </summary>
+        public IDRecordset(string connStr, string query)
+        {
+          List<int> ids = new List<int>();
+          using (Command c = new Command(connStr, query))
+          using (SqlDataReader reader = c.InnerCommand.ExecuteReader())
+          {
+            while (reader.Read())
+              ids.Add(system.Convert.ToInt32(reader.GetValue(0)));
+          }
+          this.dataRows = ids.ToArray();
+          this.rows = this.dataRows;
+          this.cnt = this.rows.Length;
+          this.query = query;
+          this.deleted = Microsoft.FSharp.Collections.FSharpList<int>.Empty;
+          this.ptr = 0;
+        }
+
         #region Intefaces Definitions
         void system.IDisposable.Dispose()
         {
@@ -385,7 +405,7 @@ namespace Mellaria
         internal bool idFinder(string condition, int id)
         {
           Microsoft.FSharp.Core.FSharpOption<string> fsOption =
-           Helpers.MatchId(condition);
+           Helpers.ExtractIdParameter(condition);
           if (fsOption != null)
           {
             string m = fsOption.Value;
@@ -450,7 +470,7 @@ namespace Mellaria
         {
           // Yields 0 when there is no current row, so an ID of 0 cannot be told apart from "no
           // row" without checking IsNull.
-          return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultArg<int>(this.getRow(this.ptr), 0);
+          return Microsoft.FSharp.Core.Operators.DefaultArg<int>(this.getRow(this.ptr), 0);
         }
         #endregion
 

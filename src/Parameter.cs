@@ -22,6 +22,18 @@ namespace Mellaria
         internal SqlParameter param;
         #endregion
 
+        #region Constructors
+        public Parameter()
+        {
+          this.param = new SqlParameter();
+        }
+
+        internal Parameter(SqlParameter p)
+        {
+          this.param = p;
+        }
+        #endregion
+
         #region Properties
         public string Name
         {
@@ -40,6 +52,10 @@ namespace Mellaria
           get
           {
             return this.param.Value;
+          }
+          set
+          {
+            this.param.Value = value;
           }
         }
 
@@ -104,30 +120,30 @@ namespace Mellaria
         {
           switch (t)
           {
-            case TypeEnum.adInteger:
+            case TypeEnum.Integer:
               return SqlDbType.Int;
-            case TypeEnum.adDouble:
+            case TypeEnum.Float:
               return SqlDbType.Float;
-            case TypeEnum.adCurrency:
+            case TypeEnum.Money:
               return SqlDbType.Money;
-            case TypeEnum.adDate:
+            case TypeEnum.DateTime:
               return SqlDbType.DateTime;
-            case TypeEnum.adTinyInt:
-            case TypeEnum.adUnsignedTinyInt:
+            case TypeEnum.TinyInt:
+            case TypeEnum.UnsignedTinyInt:
               return SqlDbType.TinyInt;
-            case TypeEnum.adGUID:
+            case TypeEnum.Guid:
               return SqlDbType.UniqueIdentifier;
-            case TypeEnum.adNumeric:
+            case TypeEnum.Decimal:
               return SqlDbType.Decimal;
-            case TypeEnum.adDBTimeStamp:
+            case TypeEnum.TimeStamp:
               return SqlDbType.Timestamp;
-            case TypeEnum.adVarChar:
+            case TypeEnum.VarChar:
               return SqlDbType.VarChar;
-            case TypeEnum.adVarWChar:
+            case TypeEnum.NVarChar:
               return SqlDbType.NVarChar;
-            case TypeEnum.adLongVarWChar:
+            case TypeEnum.NText:
               return SqlDbType.NText;
-            case TypeEnum.adVarBinary:
+            case TypeEnum.VarBinary:
               return SqlDbType.VarBinary;
             default:
               // Any type not listed falls back to NVarChar instead of failing.

@@ -559,6 +559,12 @@ namespace Recordsets
       public IDRecordset @this;
       public string condition;
 
+      internal IdConditionMatcher(IDRecordset @this, string condition)
+      {
+        this.@this = @this;
+        this.condition = condition;
+      }
+
       public override bool Invoke(int id)
       {
         return this.@this.idFinder(condition, id);
@@ -570,6 +576,12 @@ namespace Recordsets
     {
       public IDRecordset @this;
       public string condition;
+
+      internal IdFinderPredicate(IDRecordset @this, string condition)
+      {
+        this.@this = @this;
+        this.condition = condition;
+      }
 
       public override bool Invoke(int id)
       {

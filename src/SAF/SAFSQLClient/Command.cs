@@ -15,6 +15,17 @@ namespace Mellaria.SAF.SAFSQLClient
         internal sqlClient.SqlConnection conn;
         internal sqlClient.SqlCommand cmd;
 
+        /// <summary>
+        /// Opens its own connection, closed by Close, and a command whose text is name.
+        /// </summary>
+        public Command(string connStr, string name)
+        {
+            this.conn = new sqlClient.SqlConnection(connStr);
+            this.conn.Open();
+            this.cmd = new sqlClient.SqlCommand(name, this.conn);
+            this.dispose = true;
+        }
+
         internal sqlClient.SqlCommand InnerCommand
         {
             get

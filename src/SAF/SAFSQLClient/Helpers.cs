@@ -68,6 +68,14 @@ namespace Mellaria.SAF.SAFSQLClient
  
         }
 
+        /// <summary>
+        /// The item at index, or def when index is None or outside the array.
+        /// </summary>
+        public static T arrayItem<T>(T[] row, T def, FSharpOption<int> index)
+        {
+            return index != null && index.Value >= 0 && index.Value < row.Length ? row[index.Value] : def;
+        }
+
         public static FSharpOption<string> ExtractIdParameter(string input)
         {
             if(input == null) return null;

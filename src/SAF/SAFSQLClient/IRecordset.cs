@@ -62,6 +62,16 @@ namespace Mellaria.SAF.SAFSQLClient
         VarBinary = 204
     }
 
+    // numbered like System.Data.ParameterDirection, which Parameter.Direction casts to and from
+    [Serializable]
+    public enum DirectionEnum
+    {
+        Input = 1,
+        Output = 2,
+        InputOutput = 3,
+        ReturnValue = 6
+    }
+
     /// <summary>
     /// Cursor-style access to one query's rows, with BOF and EOF marking the positions before the
     /// first and after the last record.
@@ -75,6 +85,12 @@ namespace Mellaria.SAF.SAFSQLClient
         /// </summary>
         [System.Runtime.CompilerServices.IndexerName("FieldValue")]
         object this[object index] { get; set; }
+        object get_DefaultValue(object index);
+        string get_StrField(object index);
+        bool get_IsNull(object index);
+        string get_FieldName(object index);
+        int get_FieldIndex(object index);
+        string get_FieldType(object index);
         int FieldCount { get; }
         object Id { get; }
         string Query { get; }

@@ -30,6 +30,23 @@ namespace Mellaria.SAF.SAFSQLClient
         internal FSharpList<int> deleted;
         internal object globalDefault;
 
+        /// <summary>
+        /// Loads the query's rows and schema on a connection of its own, which is closed again.
+        /// </summary>
+        public Recordset(string connStr, string query)
+        {
+            using (var c = new Command(connStr, query))
+            using (var reader = c.InnerCommand.ExecuteReader())
+            {
+                this.schema = reader.GetSchemaTable();
+                this.table = new DataTable();
+                this.table.Load(reader);
+            }
+            this.query = query;
+            this.deleted = FSharpList<int>.Empty;
+            this.ptr = 0;
+        }
+
         void IDisposable.Dispose()
         {
             this.close();
@@ -351,6 +368,15 @@ namespace Mellaria.SAF.SAFSQLClient
             return ExtraTopLevelOperators.CreateDictionary(from x in Enumerable.Range(0, this.table.Columns.Count)
                                                            let name = this.getColumn(x).Value.ColumnName
                                                            select Tuple.Create(this.upper(name), this.fieldValue(x)));
+        }
+
+        void IRecordset.AddNew()
+        {
+            // As in IDRecordset, the new row ends the filter, so the cursor can stand on it.
+            this.table.Rows.Add(this.table.NewRow());
+            this.filter = null;
+            this.ptr = this.CountRecords() - 1;
+            this.isAdded = true;
         }
 
         void IRecordset.Delete()

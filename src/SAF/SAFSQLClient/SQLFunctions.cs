@@ -178,6 +178,18 @@ namespace Mellaria.SAF.SAFSQLClient
 			else
 				return "";
         }
+        /// <summary>
+        /// Runs the query on its own connection. None (null) when it yields no value.
+        /// </summary>
+        internal static FSharpOption<object> ExecuteScalar(string connStr, string query)
+        {
+            using (var c = new Command(connStr, query))
+            {
+                var x = c.ExecuteScalar(query);
+                return x == null ? null : FSharpOption<object>.Some(x);
+            }
+        }
+
         internal static string optionSql(string table, int userid)
         {
             return "SELECT OptValue FROM " + table 
