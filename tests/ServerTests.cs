@@ -67,6 +67,32 @@ public class ServerTests
     }
 
     [Fact]
+    public void ParameterTypesReachTheServer()
+    {
+        Sql(@"CREATE TABLE typed(i int, t int2, f float8, m numeric, d timestamp, g uuid, n numeric, v text, w text, x text, b bytea, s bytea);
+              CREATE PROCEDURE put_typed(i int, t int2, f float8, m numeric, d timestamp, g uuid, n numeric, v text, w text, x text, b bytea, s bytea)
+              LANGUAGE sql AS $$ INSERT INTO typed VALUES (i, t, f, m, d, g, n, v, w, x, b, s) $$");
+        using (var c = new Command(Conn, "put_typed"))
+        {
+            c.AddParameter("@i", TypeEnum.Integer, 1);
+            c.AddParameter("@t", TypeEnum.TinyInt, 2);
+            c.AddParameter("@f", TypeEnum.Float, 1.5);
+            c.AddParameter("@m", TypeEnum.Money, 3.25m);
+            c.AddParameter("@d", TypeEnum.DateTime, new DateTime(2026, 1, 2, 3, 4, 5));
+            c.AddParameter("@g", TypeEnum.Guid, new Guid("6f9619ff-8b86-d011-b42d-00c04fc964ff"));
+            c.AddParameter("@n", TypeEnum.Decimal, 2.5m);
+            c.AddParameter("@v", TypeEnum.VarChar, "abc");
+            c.AddParameter("@w", TypeEnum.NVarChar, "\u00e9");
+            c.AddParameter("@x", TypeEnum.NText, "long");
+            c.AddParameter("@b", TypeEnum.VarBinary, new byte[] { 1, 2 });
+            c.AddParameter("@s", TypeEnum.TimeStamp, new byte[] { 0, 0, 0, 0, 0, 0, 0, 9 });
+            c.Execute();
+        }
+        Assert.Equal("1|2|1.5|3.25|2026-01-02 03:04:05|6f9619ff-8b86-d011-b42d-00c04fc964ff|2.50000|abc|\u00e9|long|0102|0000000000000009",
+            SQLFunctions.GetString(Conn, "SELECT concat_ws('|', i, t, f, m, d, g, n, v, w, x, encode(b, 'hex'), encode(s, 'hex')) FROM typed"));
+    }
+
+    [Fact]
     public void SqlTextBindsNamedValues()
     {
         using var cmd = new Command(Conn, "");
@@ -168,6 +194,8 @@ public class ServerTests
         ids.Delete();
         ids.Bookmark = mark;
         Assert.Equal(new object[] { 3, 1, 3 }, new object[] { ids.RecordCount, ids.AbsolutePosition, ids.Id });
+        Assert.Equal(new object[,] { { 3 }, { 4 } }, ids.GetRows(5, null));
+        Assert.Equal(3, ids.GetKeyValues()["ID"]);
         ids.AddNew();
         Assert.Equal(new object[] { true, 4, 0 }, new object[] { ids.IsAdded, ids.RecordCount, ids.Id });
         ids.Close();

@@ -379,10 +379,10 @@ class Ty
     public int Len;
 
     bool IsDecimal => Type is 0x6A or 0x6C;
-    bool IsShortLen => Type is 0xA7 or 0xAF or 0xE7 or 0xEF or 0xA5 or 0xAD;
-    bool IsLongLen => Type is 0x23 or 0x63 or 0x22;
-    bool IsText => Type is 0xA7 or 0xAF or 0xE7 or 0xEF or 0x23 or 0x63;
-    bool IsUnicode => Type is 0xE7 or 0xEF or 0x63;
+    bool IsShortLen => Type is 0xA7 or 0xE7 or 0xA5 or 0xAD;
+    bool IsLongLen => Type == 0x63;
+    bool IsText => Type is 0xA7 or 0xE7 or 0x63;
+    bool IsUnicode => Type is 0xE7 or 0x63;
     bool IsPlp => IsShortLen && Len == 0xFFFF;
 
     public static Ty ForColumn(Type t, string pgType, IEnumerable<object> values)
@@ -449,19 +449,15 @@ class Ty
                 return d.Length switch { 1 => (short)d[0], 2 => BitConverter.ToInt16(d), 4 => (object)BitConverter.ToInt32(d), _ => BitConverter.ToInt64(d) };
             case 0x68: return d[0] != 0;
             case 0x6D: return d.Length == 4 ? (object)BitConverter.ToSingle(d) : BitConverter.ToDouble(d);
-            case 0x6E:
-                return (d.Length == 4 ? BitConverter.ToInt32(d) : ((long)BitConverter.ToInt32(d) << 32) | BitConverter.ToUInt32(d, 4)) / 10000m;
-            case 0x6F:
-                return d.Length == 4
-                    ? Epoch.AddDays(BitConverter.ToUInt16(d)).AddMinutes(BitConverter.ToUInt16(d, 2))
-                    : Epoch.AddDays(BitConverter.ToInt32(d)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(d, 4) * 10 / 3.0));
+            case 0x6E: return (((long)BitConverter.ToInt32(d) << 32) | BitConverter.ToUInt32(d, 4)) / 10000m;
+            case 0x6F: return Epoch.AddDays(BitConverter.ToInt32(d)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(d, 4) * 10 / 3.0));
             case 0x24: return new Guid(d);
             case 0x6A:
             case 0x6C:
                 var mag = new byte[12];
                 Array.Copy(d, 1, mag, 0, Math.Min(12, d.Length - 1));
                 return new decimal(BitConverter.ToInt32(mag), BitConverter.ToInt32(mag, 4), BitConverter.ToInt32(mag, 8), d[0] == 0, Scale);
-            case 0xA5: case 0xAD: case 0x22: return d;
+            case 0xA5: case 0xAD: return d;
             default: return (IsUnicode ? Encoding.Unicode : Encoding.Latin1).GetString(d);
         }
     }
@@ -492,12 +488,10 @@ class Ty
             case 0x6D: return Len == 4 ? BitConverter.GetBytes(Convert.ToSingle(v)) : BitConverter.GetBytes(Convert.ToDouble(v));
             case 0x6E:
                 long money = (long)Math.Round(Convert.ToDecimal(v) * 10000);
-                return Len == 4 ? BitConverter.GetBytes((int)money) : [.. BitConverter.GetBytes((int)(money >> 32)), .. BitConverter.GetBytes((int)money)];
+                return [.. BitConverter.GetBytes((int)(money >> 32)), .. BitConverter.GetBytes((int)money)];
             case 0x6F:
                 var t = Convert.ToDateTime(v);
-                return Len == 4
-                    ? [.. BitConverter.GetBytes((ushort)(t.Date - Epoch).Days), .. BitConverter.GetBytes((ushort)t.TimeOfDay.TotalMinutes)]
-                    : [.. BitConverter.GetBytes((t.Date - Epoch).Days), .. BitConverter.GetBytes((uint)Math.Round(t.TimeOfDay.TotalMilliseconds * 0.3))];
+                return [.. BitConverter.GetBytes((t.Date - Epoch).Days), .. BitConverter.GetBytes((uint)Math.Round(t.TimeOfDay.TotalMilliseconds * 0.3))];
             case 0x24: return (v is Guid g ? g : Guid.Parse(v.ToString())).ToByteArray();
             case 0x6A:
             case 0x6C:
@@ -509,7 +503,7 @@ class Ty
                 bytes[0] = (byte)(dec < 0 ? 0 : 1);
                 unscaled.TryWriteBytes(bytes.AsSpan(1), out _, isUnsigned: true);
                 return bytes;
-            case 0xA5: case 0xAD: case 0x22: return (byte[])v;
+            case 0xA5: case 0xAD: return (byte[])v;
             default:
                 string s = v is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : v.ToString();
                 return (IsUnicode ? Encoding.Unicode : Encoding.Latin1).GetBytes(s);
