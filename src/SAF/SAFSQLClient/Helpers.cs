@@ -71,7 +71,7 @@ namespace Mellaria.SAF.SAFSQLClient
         /// <summary>
         /// The item at index, or def when index is None or outside the array.
         /// </summary>
-        public static T arrayItem<T>(T[] row, T def, FSharpOption<int> index)
+        internal static T arrayItem<T>(T[] row, T def, FSharpOption<int> index)
         {
             return index != null && index.Value >= 0 && index.Value < row.Length ? row[index.Value] : def;
         }
