@@ -90,8 +90,7 @@ class Session(Stream stream, string pgBase, X509Certificate2 cert)
                 catch (Exception e)
                 {
                     w = new Tokens();
-                    w.Error((e as PostgresException)?.MessageText ?? e.Message);
-                    w.Done(0xFD, 0x02, 0);
+                    w.Fail(e);
                 }
                 Send(w.ToArray());
             }
@@ -125,8 +124,7 @@ class Session(Stream stream, string pgBase, X509Certificate2 cert)
         }
         catch (Exception e)
         {
-            w.Error((e as PostgresException)?.MessageText ?? e.Message);
-            w.Done(0xFD, 0x02, 0);
+            w.Fail(e);
             return false;
         }
         w.Sized(0xE3, t => { t.Write((byte)1); t.BVarchar(db); t.BVarchar(""); });
@@ -177,19 +175,18 @@ SELECT * FROM (
             ps.Add((pname, status, ty, ty.ReadValue(m, ref p)));
         }
         using var cmd = new NpgsqlCommand { Connection = pg };
+        // sp_executesql's first two parameters are the statement and its declarations
+        foreach (var a in name == null ? ps.Skip(2) : ps)
+            cmd.Parameters.AddWithValue(a.Name.TrimStart('@'), a.Value);
         var outputs = new List<(int, object)>();
         if (name == null || name.EndsWith("sp_procedure_params_100_managed", StringComparison.OrdinalIgnoreCase))
         {
             cmd.CommandText = name == null ? (string)ps[0].Value : ParamsSql;
-            foreach (var a in name == null ? ps.Skip(2) : ps)
-                cmd.Parameters.AddWithValue(a.Name.TrimStart('@'), a.Value);
             Results(cmd, w, 0xFF);
         }
         else
         {
             cmd.CommandText = "CALL " + name + "(" + string.Join(", ", ps.Select(a => a.Name.TrimStart('@') + " => " + a.Name)) + ")";
-            foreach (var a in ps)
-                cmd.Parameters.AddWithValue(a.Name.TrimStart('@'), a.Value);
             using var r = cmd.ExecuteReader();
             bool row = r.Read();
             for (int i = 0; i < ps.Count; i++)
@@ -357,17 +354,23 @@ class Tokens() : BinaryWriter(new MemoryStream())
         Write(count);
     }
 
-    public void Error(string message) => Sized(0xAA, t =>
+    /// <summary>An ERROR token with the exception's message (PostgreSQL's own text), then a DONE with the error bit.</summary>
+    public void Fail(Exception e)
     {
-        t.Write(50000);
-        t.Write((byte)1);
-        t.Write((byte)16);
-        t.Write((ushort)message.Length);
-        t.Write(Encoding.Unicode.GetBytes(message));
-        t.BVarchar("SqlServerStandIn");
-        t.BVarchar("");
-        t.Write(1);
-    });
+        string message = (e as PostgresException)?.MessageText ?? e.Message;
+        Sized(0xAA, t =>
+        {
+            t.Write(50000);
+            t.Write((byte)1);
+            t.Write((byte)16);
+            t.Write((ushort)message.Length);
+            t.Write(Encoding.Unicode.GetBytes(message));
+            t.BVarchar("SqlServerStandIn");
+            t.BVarchar("");
+            t.Write(1);
+        });
+        Done(0xFD, 0x02, 0);
+    }
 }
 
 /// <summary>A TDS TYPE_INFO: how a parameter or column is sent, and its values read and written.</summary>
