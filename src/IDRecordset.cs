@@ -63,10 +63,11 @@ namespace Mellaria
           {
             if (this.getRow(this.ptr) == null)
               return;
-            // Writes into dataRows at ptr even though ptr indexes the filtered view, so the two
-            // agree only while no filter is active; a value that does not parse as an int throws
-            // FormatException, and null becomes the empty string, which also throws.
-            this.dataRows[this.ptr] =
+            // Writes into dataRows at the entry that ptr shows in the view; a value that does not
+            // parse as an int throws FormatException, and null becomes the empty string, which
+            // also throws.
+            int i = this.dataIndex(this.ptr);
+            this.dataRows[i] =
               int.Parse((value == null ?
                 "" :
                 value is IFormattable ?
@@ -75,8 +76,10 @@ namespace Mellaria
                    value.ToString()));
 
             // Resets the view to the full array, so any active filter stops taking effect after an
-            // assignment.
+            // assignment; the cursor stays on the written entry.
             this.rows = this.dataRows;
+            this.cnt = this.rows.Length;
+            this.ptr = i;
           }
 
         }
@@ -253,8 +256,8 @@ namespace Mellaria
 
         bool IRecordset.FindNext(string query)
         {
-          // From EOF, ptr + 1 exceeds rows.Length, so the GetSubArray call inside find throws.
-          return this.find(query, this.ptr + 1);
+          // From EOF, ptr + 1 exceeds rows.Length, so the search starts at the end and misses.
+          return this.find(query, system.Math.Min(this.ptr + 1, this.rows.Length));
         }
 
         bool IRecordset.Filter(string f)
@@ -282,8 +285,8 @@ namespace Mellaria
         IDictionary<string, object> IRecordset.GetKeyValues()
         {
           Dictionary<string, object> dictionary = new Dictionary<string, object>();
-          // Indexes dataRows directly, so at BOF or EOF this throws IndexOutOfRangeException.
-          dictionary.Add("ID", this.dataRows[this.ptr]);
+          // The current entry of the view, or 0 at BOF or EOF, as Id gives.
+          dictionary.Add("ID", this.fieldValue());
           return (IDictionary<string, object>)dictionary;
         }
 
@@ -299,6 +302,9 @@ namespace Mellaria
 
         void IRecordset.Delete()
         {
+          // ptr becomes the position in dataRows of the entry it shows in the view, which the
+          // removal below and the deleted list use.
+          this.ptr = this.dataIndex(this.ptr);
           // Records the position before removal; the bookmark folds use this list to translate
           // between positions and stable bookmarks.
           this.deleted = Microsoft.FSharp.Collections.FSharpList<int>.Cons(this.ptr, this.deleted);
@@ -323,7 +329,14 @@ namespace Mellaria
         void IRecordset.CancelUpdate()
         {
           if (this.isAdded)
+          {
+            // Removes the entry that AddNew appended, the last of dataRows, and shows every row
+            // again, as AddNew does; the cursor is not moved.
+            this.dataRows = Microsoft.FSharp.Collections.ArrayModule.GetSubArray<int>(this.dataRows, 0, this.dataRows.Length - 1);
+            this.rows = this.dataRows;
+            this.cnt = this.rows.Length;
             this.isAdded = false;
+          }
         }
         #endregion
 
@@ -349,6 +362,21 @@ namespace Mellaria
             return Microsoft.FSharp.Core.FSharpOption<int>.Some(this.rows[p]);
           else
             return null;
+        }
+
+        internal int dataIndex(int p)
+        {
+          // The view keeps dataRows' order and, under a filter, every entry of one ID, so the n-th
+          // entry of an ID in the view is its n-th entry in dataRows. Off the view p is kept.
+          if (this.getRow(p) == null)
+            return p;
+          int n = 0;
+          for (int i = 0; i < p; i++)
+            if (this.rows[i] == this.rows[p])
+              n++;
+          for (int i = 0; ; i++)
+            if (this.dataRows[i] == this.rows[p] && n-- == 0)
+              return i;
         }
 
         internal int getBookmark()
@@ -396,8 +424,9 @@ namespace Mellaria
           if (fsOption != null)
           {
             Group group = fsOption.Value[1];
-            // Compares as text, so "id = 007" does not match 7, and "-0" does not match 0.
-            return System.String.Equals((group.Value), (id == null ? "" : id is IFormattable ? (id as IFormattable).ToString((string)null, (IFormatProvider)system.Globalization.CultureInfo.InvariantCulture) : id.ToString()));
+            // Compares as numbers, so "id = 007" matches 7, and "-0" matches 0.
+            int n;
+            return int.TryParse(group.Value, system.Globalization.NumberStyles.AllowLeadingSign, system.Globalization.CultureInfo.InvariantCulture, out n) && n == id;
           }
           return false;
         }
@@ -409,7 +438,8 @@ namespace Mellaria
           if (fsOption != null)
           {
             string m = fsOption.Value;
-            return System.String.Equals((m), id == null ? "" : id is IFormattable ? (id as IFormattable).ToString((string)null, (IFormatProvider)system.Globalization.CultureInfo.InvariantCulture) : id.ToString());
+            int n;
+            return int.TryParse(m, system.Globalization.NumberStyles.AllowLeadingSign, system.Globalization.CultureInfo.InvariantCulture, out n) && n == id;
 
           }
           return false;
@@ -476,10 +506,10 @@ namespace Mellaria
 
         internal void close()
         {
-          // Cursor fields and the deleted list are not reset, so reuse after close sees cnt
-          // unchanged.
+          // The deleted list and ptr are not reset; cnt is 0, so every position is off the view.
           this.rows = new int[0];
           this.dataRows = new int[0];
+          this.cnt = 0;
         }
 
       }

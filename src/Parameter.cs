@@ -77,8 +77,11 @@ namespace Mellaria
         {
           get
           {
-            // This getter casts SqlDbType straight back to TypeEnum without the toSqlDbType
-            // mapping, so the value read back can differ from the value that was set.
+            // Maps back through toSqlDbType, so TinyInt stands for both tiny int types; a SqlDbType
+            // that no member maps to is cast as it is.
+            foreach (TypeEnum t in system.Enum.GetValues(typeof(TypeEnum)))
+              if (this.toSqlDbType(t) == this.param.SqlDbType)
+                return t;
             return (TypeEnum)this.param.SqlDbType;
           }
           set
@@ -136,7 +139,7 @@ namespace Mellaria
             case TypeEnum.Decimal:
               return SqlDbType.Decimal;
             case TypeEnum.TimeStamp:
-              return SqlDbType.Timestamp;
+              return SqlDbType.DateTime;
             case TypeEnum.VarChar:
               return SqlDbType.VarChar;
             case TypeEnum.NVarChar:

@@ -39,11 +39,13 @@ public class ServerTests
         derived.DeriveParameters();
         Assert.Equal("@p_name", derived.get_ParameterByOrdinal(0).Name);
         Assert.Equal(DirectionEnum.InputOutput, derived["@p_id"].Direction);
+        Assert.Equal(TypeEnum.Integer, derived["@p_qty"].Type);
         derived["@p_name"].Value = "bolt";
         derived["@p_qty"].Value = 3;
         derived["@p_id"].Value = DBNull.Value;
         derived.Execute();
         Assert.Equal(1, derived["@p_id"].Value);
+        Assert.Equal(1L, derived.ExecuteScalar("SELECT count(*) FROM parts"));
         derived.Close();
 
         var added = new Command(Conn, "add_part");
@@ -52,6 +54,7 @@ public class ServerTests
         added["@p_id"] = new Parameter { Name = "@p_id", Type = TypeEnum.Integer, Direction = DirectionEnum.InputOutput, Value = DBNull.Value };
         added.Execute();
         Assert.Equal(2, added["@p_id"].Value);
+        added.ExecuteSQL("UPDATE parts SET qty = 4 WHERE id = 1");
         added.Close();
 
         var id = new Parameter { Name = "@p_id", Type = TypeEnum.Integer, Direction = DirectionEnum.InputOutput, Value = DBNull.Value };
@@ -63,14 +66,14 @@ public class ServerTests
             third.Execute();
         }
         Assert.Equal(3, id.Value);
-        Assert.Equal("bolt:3,nut:7,washer:9", SQLFunctions.GetString(Conn, "SELECT string_agg(name || ':' || qty, ',' ORDER BY id) FROM parts"));
+        Assert.Equal("bolt:4,nut:7,washer:9", SQLFunctions.GetString(Conn, "SELECT string_agg(name || ':' || qty, ',' ORDER BY id) FROM parts"));
     }
 
     [Fact]
     public void ParameterTypesReachTheServer()
     {
-        Sql(@"CREATE TABLE typed(i int, t int2, f float8, m numeric, d timestamp, g uuid, n numeric, v text, w text, x text, b bytea, s bytea);
-              CREATE PROCEDURE put_typed(i int, t int2, f float8, m numeric, d timestamp, g uuid, n numeric, v text, w text, x text, b bytea, s bytea)
+        Sql(@"CREATE TABLE typed(i int, t int2, f float8, m numeric, d timestamp, g uuid, n numeric, v text, w text, x text, b bytea, s timestamp);
+              CREATE PROCEDURE put_typed(i int, t int2, f float8, m numeric, d timestamp, g uuid, n numeric, v text, w text, x text, b bytea, s timestamp)
               LANGUAGE sql AS $$ INSERT INTO typed VALUES (i, t, f, m, d, g, n, v, w, x, b, s) $$");
         using (var c = new Command(Conn, "put_typed"))
         {
@@ -85,11 +88,11 @@ public class ServerTests
             c.AddParameter("@w", TypeEnum.NVarChar, "\u00e9");
             c.AddParameter("@x", TypeEnum.NText, "long");
             c.AddParameter("@b", TypeEnum.VarBinary, new byte[] { 1, 2 });
-            c.AddParameter("@s", TypeEnum.TimeStamp, new byte[] { 0, 0, 0, 0, 0, 0, 0, 9 });
+            c.AddParameter("@s", TypeEnum.TimeStamp, new DateTime(2026, 5, 6, 7, 8, 9));
             c.Execute();
         }
-        Assert.Equal("1|2|1.5|3.25|2026-01-02 03:04:05|6f9619ff-8b86-d011-b42d-00c04fc964ff|2.50000|abc|\u00e9|long|0102|0000000000000009",
-            SQLFunctions.GetString(Conn, "SELECT concat_ws('|', i, t, f, m, d, g, n, v, w, x, encode(b, 'hex'), encode(s, 'hex')) FROM typed"));
+        Assert.Equal("1|2|1.5|3.25|2026-01-02 03:04:05|6f9619ff-8b86-d011-b42d-00c04fc964ff|2.50000|abc|\u00e9|long|0102|2026-05-06 07:08:09",
+            SQLFunctions.GetString(Conn, "SELECT concat_ws('|', i, t, f, m, d, g, n, v, w, x, encode(b, 'hex'), s) FROM typed"));
     }
 
     [Fact]
@@ -140,7 +143,7 @@ public class ServerTests
         rs.MoveFirst();
         Assert.Equal(new object[,] { { 1, "a", 1.50m }, { 2, "b", 2.50m } }, rs.GetRows(2, new string[0]));
         rs.Move(2, 0);
-        Assert.Equal(new object[,] { { 3, "c" }, { 4, "d" } }, rs.GetRows(5, new[] { "name", "id" }));
+        Assert.Equal(new object[,] { { "c", 3 }, { "d", 4 } }, rs.GetRows(5, new[] { "name", "id" }));
         var keys = rs.GetKeyValues();
         Assert.Equal(new object[] { "c", 3 }, new[] { keys["NAME"], keys["ID"] });
 
@@ -171,6 +174,9 @@ public class ServerTests
         rs.Bookmark = mark;
         Assert.Equal(new object[] { 1, "c" }, new object[] { rs.AbsolutePosition, rs["name"] });
         Assert.Equal(mark, rs.Bookmark);
+        rs.AddNew();
+        rs.CancelUpdate();
+        Assert.Equal((false, 4), (rs.IsAdded, rs.RecordCount));
     }
 
     [Fact]
@@ -182,9 +188,13 @@ public class ServerTests
         Assert.Equal(new object[] { 2, 3, "3" }, new object[] { ids.AbsolutePosition, ids.Id, ids.get_StrField(null) });
         Assert.False(ids.Find("id = 9"));
         Assert.True(ids.EOF);
+        Assert.False(ids.FindNext("id = 9"));
+        Assert.Equal(0, ids.GetKeyValues()["ID"]);
 
         Assert.True(ids.Filter("id = 2"));
-        Assert.Equal(new object[] { 1, 2 }, new object[] { ids.RecordCount, ids.Id });
+        Assert.Equal(new object[] { 1, 2, 2 }, new object[] { ids.RecordCount, ids.Id, ids.GetKeyValues()["ID"] });
+        ids[null] = 7;
+        Assert.Equal(new object[] { 4, 1, 7 }, new object[] { ids.RecordCount, ids.AbsolutePosition, ids.Id });
         Assert.False(ids.Filter("name = 'b'"));
         Assert.True(ids.Filter(""));
 
@@ -196,8 +206,14 @@ public class ServerTests
         Assert.Equal(new object[] { 3, 1, 3 }, new object[] { ids.RecordCount, ids.AbsolutePosition, ids.Id });
         Assert.Equal(new object[,] { { 3 }, { 4 } }, ids.GetRows(5, null));
         Assert.Equal(3, ids.GetKeyValues()["ID"]);
+        ids.Filter("id = 4");
+        ids.Delete();
+        ids.MoveFirst();
+        Assert.Equal(new object[,] { { 7 }, { 3 } }, ids.GetRows(5, null));
         ids.AddNew();
-        Assert.Equal(new object[] { true, 4, 0 }, new object[] { ids.IsAdded, ids.RecordCount, ids.Id });
+        Assert.Equal(new object[] { true, 3, 0 }, new object[] { ids.IsAdded, ids.RecordCount, ids.Id });
+        ids.CancelUpdate();
+        Assert.Equal(new object[] { false, 2 }, new object[] { ids.IsAdded, ids.RecordCount });
         ids.Close();
     }
 

@@ -110,8 +110,9 @@ namespace Mellaria.SAF.SAFSQLClient
 
         public void ExecuteSQL(string q)
         {
-            // CommandType is not reset here. After Execute or DeriveParameters it stays
-            // StoredProcedure, and the text is then treated as a procedure name.
+            // Execute and DeriveParameters leave CommandType at StoredProcedure, so it is set back
+            // to Text here.
+            this.cmd.CommandType = CommandType.Text;
             this.cmd.CommandText = q;
             this.cmd.CommandTimeout = 14400;
             var tmp3 = this.cmd.ExecuteNonQuery();
@@ -119,6 +120,7 @@ namespace Mellaria.SAF.SAFSQLClient
 
         public object ExecuteScalar(string q)
         {
+            cmd.CommandType = CommandType.Text;
             cmd.CommandText = q;
             cmd.CommandTimeout = 14400;
             return cmd.ExecuteScalar();

@@ -347,15 +347,15 @@ namespace Mellaria.SAF.SAFSQLClient
                             select this.readField(xRow.ItemArray, this.getIndex(col))
                             ).ToArray()).ToArray();
 
-            // Folding with Cons reverses the order, so f = {"A","B"} yields column indexes [B, A].
-            // Each name must resolve, because .Value on an unknown column throws.
-            var ixs = ArrayModule.Fold(
-                FuncConvert.FromFunc<FSharpList<int>, string, FSharpList<int>>((ixA, n2) => FSharpList<int>.Cons(this.getIndex(n2).Value, ixA)),
-                FSharpList<int>.Empty,
-                f);
+            // Folding back with Cons keeps the order of f, so f = {"A","B"} yields column indexes
+            // [A, B]. Each name must resolve, because .Value on an unknown column throws.
+            var ixs = ArrayModule.FoldBack(
+                FuncConvert.FromFunc<string, FSharpList<int>, FSharpList<int>>((n2, ixA) => FSharpList<int>.Cons(this.getIndex(n2).Value, ixA)),
+                f,
+                FSharpList<int>.Empty);
 
-            // An empty f keeps all columns in table order. A null f is passed to Fold before this
-            // check is reached.
+            // An empty f keeps all columns in table order. A null f is passed to FoldBack before
+            // this check is reached.
             var _arr2 = f != null && f.Length == 0 ? _arr : (from xxxA in _arr select (from ix2 in ixs select xxxA[ix2]).ToArray()).ToArray();
 
             return ExtraTopLevelOperators.CreateArray2D<object[], object>(_arr2);
@@ -402,6 +402,8 @@ namespace Mellaria.SAF.SAFSQLClient
         {
             if (isAdded)
             {
+                // Removes the row that AddNew appended, the table's last; the cursor is not moved.
+                this.table.Rows.RemoveAt(this.table.Rows.Count - 1);
                 isAdded = false;
             }
         }
