@@ -71,19 +71,18 @@ namespace Mellaria.SAF.SAFSQLClient
                 var row = this.getRow(this.ptr);
                 if (row != null)
                 {
-                    var value2 = row.Value;
+                    var dataRow = row.Value;
                     if (index is int)
                     {
                         var i = (int)index;
-                        value2[i] = value;
+                        dataRow[i] = value;
                     }
                     else
                     {
-                        var i = index as string;
-                        if (i != null)
+                        var name = index as string;
+                        if (name != null)
                         {
-                            var j = i;
-                            value2[j] = value;
+                            dataRow[name] = value;
                         }
                     }
                 }
@@ -97,23 +96,23 @@ namespace Mellaria.SAF.SAFSQLClient
 
         string IRecordset.get_StrField(object i)
         {
-            var x = this.fieldValue(i);
-            if (x == null)
+            var value = this.fieldValue(i);
+            if (value == null)
             {
                 return "";
             }
             else
             {
-                var x2 = x as IFormattable;
-                if (x2 != null)
+                var formattable = value as IFormattable;
+                if (formattable != null)
                 {
                     // Invariant culture keeps numbers and dates the same on every machine, for
                     // example 1.5 rather than "1,5".
-                    return x2.ToString((string)null, System.Globalization.CultureInfo.InvariantCulture);
+                    return formattable.ToString(null, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 else
                 {
-                    return x.ToString();
+                    return value.ToString();
                 }
             }
         }
@@ -139,11 +138,10 @@ namespace Mellaria.SAF.SAFSQLClient
                 }
                 else
                 {
-                    var i = index as string;
-                    if (i != null)
+                    var name = index as string;
+                    if (name != null)
                     {
-                        var j = i;
-                        return value.IsNull(j);
+                        return value.IsNull(name);
                     }
                     else
                     {
@@ -161,14 +159,14 @@ namespace Mellaria.SAF.SAFSQLClient
 
         string IRecordset.get_FieldName(object i)
         {
-            var columnA = this.getColumn(i);
-            return (columnA == null) ? "" : columnA.Value.ColumnName;
+            var column = this.getColumn(i);
+            return (column == null) ? "" : column.Value.ColumnName;
         }
 
         int IRecordset.get_FieldIndex(object name)
         {
-            var columnA = this.getColumn(name);
-            return (columnA == null) ? -1 : columnA.Value.Ordinal;
+            var column = this.getColumn(name);
+            return (column == null) ? -1 : column.Value.Ordinal;
         }
 
         string IRecordset.get_FieldType(object i)
@@ -180,24 +178,24 @@ namespace Mellaria.SAF.SAFSQLClient
             }
             else
             {
-                var value = index.Value;
+                var ordinal = index.Value;
                 // schema holds one row per column in table order, so the column ordinal selects
                 // its schema row. A name that doesn't resolve returns "" at the check above.
-                var x = schema.Rows[value]["DataTypeName"];
-                if (x == null)
+                var typeName = schema.Rows[ordinal]["DataTypeName"];
+                if (typeName == null)
                 {
                     return "";
                 }
                 else
                 {
-                    var x2 = x as IFormattable;
-                    if (x2 != null)
+                    var formattable = typeName as IFormattable;
+                    if (formattable != null)
                     {
-                        return x2.ToString((string)null, System.Globalization.CultureInfo.InvariantCulture);
+                        return formattable.ToString(null, System.Globalization.CultureInfo.InvariantCulture);
                     }
                     else
                     {
-                        return x.ToString();
+                        return typeName.ToString();
                     }
                 }
             }
@@ -256,9 +254,9 @@ namespace Mellaria.SAF.SAFSQLClient
         {
             // A negative start means "from the current position". The result is clamped to the
             // range -1..CountRecords(), so ptr lands on BOF or EOF rather than going further out.
-            var x = start < 0 ? ptr : start;
-            var x2 = x + offset;
-            var n = x2 < 0 ? -1 : (x2 >= this.CountRecords() ? this.CountRecords() : x2);
+            var from = start < 0 ? ptr : start;
+            var target = from + offset;
+            var n = target < 0 ? -1 : (target >= this.CountRecords() ? this.CountRecords() : target);
             this.ptr = n;
         }
 
@@ -340,7 +338,7 @@ namespace Mellaria.SAF.SAFSQLClient
             // n is the last row index to read, clipped to the end of the set. For example, ptr=8,
             // c=5 and 10 records give n=9, so two rows are read. The cursor is not moved.
             var n = ptr + c - 1 < this.CountRecords() ? ptr + c - 1 : this.CountRecords() - 1;
-            var _arr = (from x in Enumerable.Range(ptr, Math.Max(0, (n - ptr) + 1))
+            var values = (from x in Enumerable.Range(ptr, Math.Max(0, (n - ptr) + 1))
                         let xRow = this.getRow(x).Value
                         select (
                             from col in Enumerable.Range(0, table.Columns.Count)
@@ -350,15 +348,15 @@ namespace Mellaria.SAF.SAFSQLClient
             // Folding back with Cons keeps the order of f, so f = {"A","B"} yields column indexes
             // [A, B]. Each name must resolve, because .Value on an unknown column throws.
             var ixs = ArrayModule.FoldBack(
-                FuncConvert.FromFunc<string, FSharpList<int>, FSharpList<int>>((n2, ixA) => FSharpList<int>.Cons(this.getIndex(n2).Value, ixA)),
+                FuncConvert.FromFunc<string, FSharpList<int>, FSharpList<int>>((name, acc) => FSharpList<int>.Cons(this.getIndex(name).Value, acc)),
                 f,
                 FSharpList<int>.Empty);
 
             // An empty f keeps all columns in table order. A null f is passed to FoldBack before
             // this check is reached.
-            var _arr2 = f != null && f.Length == 0 ? _arr : (from xxxA in _arr select (from ix2 in ixs select xxxA[ix2]).ToArray()).ToArray();
+            var selected = f != null && f.Length == 0 ? values : (from row in values select (from ix in ixs select row[ix]).ToArray()).ToArray();
 
-            return ExtraTopLevelOperators.CreateArray2D<object[], object>(_arr2);
+            return ExtraTopLevelOperators.CreateArray2D<object[], object>(selected);
         }
 
         IDictionary<string, object> IRecordset.GetKeyValues()
@@ -430,12 +428,11 @@ namespace Mellaria.SAF.SAFSQLClient
             }
             else
             {
-                var i = index as string;
-                if (i != null)
+                var name = index as string;
+                if (name != null)
                 {
-                    var j = i;
-                    var columnA = this.table.Columns[j];
-                    return (columnA == null) ? null : FSharpOption<DataColumn>.Some(columnA);
+                    var column = this.table.Columns[name];
+                    return (column == null) ? null : FSharpOption<DataColumn>.Some(column);
                 }
                 else
                 {
@@ -446,8 +443,8 @@ namespace Mellaria.SAF.SAFSQLClient
 
         internal FSharpOption<int> fieldIndex(string name)
         {
-            var columnA = this.table.Columns[name];
-            return (columnA == null) ? null : FSharpOption<int>.Some(columnA.Ordinal);
+            var column = this.table.Columns[name];
+            return (column == null) ? null : FSharpOption<int>.Some(column.Ordinal);
         }
 
         internal FSharpOption<int> getIndex(object idx)
@@ -459,11 +456,10 @@ namespace Mellaria.SAF.SAFSQLClient
             }
             else
             {
-                var i = idx as string;
-                if (i != null)
+                var name = idx as string;
+                if (name != null)
                 {
-                    var j = i;
-                    return this.fieldIndex(j);
+                    return this.fieldIndex(name);
                 }
                 else
                 {
@@ -485,11 +481,10 @@ namespace Mellaria.SAF.SAFSQLClient
         {
             if (index != null)
             {
-                var indexA = index.Value;
-                var dt = this.getColumn(indexA);
+                var column = this.getColumn(index.Value);
                 // A column that doesn't resolve falls back to globalDefault. Otherwise the default
                 // comes from the column's CLR type name, for example "Int32".
-                return dt != null ? SQLFunctions.defaultValue(dt.Value.DataType.Name) : globalDefault;
+                return column != null ? SQLFunctions.defaultValue(column.Value.DataType.Name) : globalDefault;
             }
             else
             {
@@ -500,8 +495,7 @@ namespace Mellaria.SAF.SAFSQLClient
         internal object readField(object[] row, FSharpOption<int> index)
         {
             var value = Helpers.arrayItem<object>(row, globalDefault, index);
-            var value2 = value as DBNull;
-            if (value2 != null)
+            if (value is DBNull)
             {
                 return this.defaultValue(index);
             }
@@ -509,10 +503,10 @@ namespace Mellaria.SAF.SAFSQLClient
             {
                 if (value != null)
                 {
-                    var value3 = value as Guid?;
+                    var guid = value as Guid?;
                     // Guids read here are returned as plain strings without braces, unlike
                     // fieldValue, which wraps them in "{...}".
-                    return value3 != null ? value3.Value + "" : value;
+                    return guid != null ? guid.Value + "" : value;
                 }
                 else
                 {
@@ -531,14 +525,13 @@ namespace Mellaria.SAF.SAFSQLClient
             }
             else
             {
-                var deleted2 = deleted;
                 // Each earlier deletion at or before the position shifts the bookmark up by one.
                 // Example: ptr=3 and deleted=[1] give bookmark 4, the row's index before the
                 // deletion.
                 return ListModule.Fold<int, int>(
                     FuncConvert.FromFunc<int, int, int>((position, deletedIndex) => deletedIndex <= position ? position + 1 : position),
                     ptr,
-                    deleted2);
+                    deleted);
             }
         }
 
@@ -546,17 +539,17 @@ namespace Mellaria.SAF.SAFSQLClient
         {
             // This reverses getBookmark by folding from the oldest deletion. Example: bookmark 4
             // with deleted=[1] gives ptr 3.
-            var ptr = deleted.TailOrNull == null
+            var target = deleted.TailOrNull == null
                 ? bkm
                 : ListModule.FoldBack<int, int>(
                     FuncConvert.FromFunc<int, int, int>((deletedIndex, position) => deletedIndex < position ? position - 1 : position),
                     deleted,
                     bkm);
             // A bookmark that maps outside the current set leaves the cursor where it is.
-            var condition = (this.CountRecords() > 0) && ptr >= 0/*first row */ && /*last row */ ptr < this.CountRecords();
+            var condition = (this.CountRecords() > 0) && target >= 0/*first row */ && /*last row */ target < this.CountRecords();
             if (condition)
             {
-                this.ptr = ptr;
+                this.ptr = target;
             }
         }
 
@@ -564,7 +557,7 @@ namespace Mellaria.SAF.SAFSQLClient
         {
             // DataTable expressions do not accept the T-SQL N'...' prefix, so "= N'x'" is
             // rewritten to "='x'".
-            var x = Regex.Replace(condition, "(=\\s*N')", "='", RegexOptions.IgnoreCase);
+            var expression = Regex.Replace(condition, "(=\\s*N')", "='", RegexOptions.IgnoreCase);
             if (!string.IsNullOrEmpty(filter))
             {
                 // Find does not run while a filter is active, because the indexes returned here
@@ -573,8 +566,8 @@ namespace Mellaria.SAF.SAFSQLClient
             }
             else
             {
-                var x2 = table.Select(x);
-                if (x2 != null && x2.Length == 0)
+                var matches = table.Select(expression);
+                if (matches != null && matches.Length == 0)
                 {
                     // If nothing matches, the cursor is left at EOF.
                     ptr = CountRecords();
@@ -585,21 +578,20 @@ namespace Mellaria.SAF.SAFSQLClient
                     switch (off)
                     {
                         case 0:
-                            ptr = table.Rows.IndexOf(x2[0]);
+                            ptr = table.Rows.IndexOf(matches[0]);
                             return true;
                         default:
                             // This takes the first match whose row index is at or after off.
                             // Select returns rows in table order.
-                            var x3 = ArrayModule.TryFind<DataRow>(FuncConvert.FromFunc<DataRow, bool>(_row => this.table.Rows.IndexOf(_row) >= off), x2);
-                            if (x3 == null)
+                            var match = ArrayModule.TryFind<DataRow>(FuncConvert.FromFunc<DataRow, bool>(row => this.table.Rows.IndexOf(row) >= off), matches);
+                            if (match == null)
                             {
                                 ptr = CountRecords();
                                 return false;
                             }
                             else
                             {
-                                var x5 = x3.Value;
-                                ptr = table.Rows.IndexOf(x5);
+                                ptr = table.Rows.IndexOf(match.Value);
                                 return true;
                             }
                     }
@@ -611,11 +603,11 @@ namespace Mellaria.SAF.SAFSQLClient
         {
             try
             {
-                var _string = Regex.Replace(filter, "(=\\s*N')", "='", RegexOptions.IgnoreCase);
+                var expression = Regex.Replace(filter, "(=\\s*N')", "='", RegexOptions.IgnoreCase);
 
                 // Setting RowFilter throws on a malformed expression, which is caught and turned
                 // into false. On success the cursor resets to the first row of the view.
-                this.table.DefaultView.RowFilter = _string;
+                this.table.DefaultView.RowFilter = expression;
                 this.ptr = 0;
                 return true;
             }
@@ -647,34 +639,33 @@ namespace Mellaria.SAF.SAFSQLClient
                 var name = index as string;
                 value = name != null ? row.Value[name] : DBNull.Value;
             }
-            var value2 = value as DBNull;
-            object x;
-            if (value2 != null)
+            object result;
+            if (value is DBNull)
             {
-                x = this.getDefault(index);
+                result = this.getDefault(index);
             }
             else
             {
                 if (value != null)
                 {
-                    var value3 = value as Guid?;
-                    if (value3 != null)
+                    var guid = value as Guid?;
+                    if (guid != null)
                     {
                         // Guids are returned in "{...}" form here, while GetRows returns them
                         // unbraced.
-                        x = "{" + value3.Value + "}";
+                        result = "{" + guid.Value + "}";
                     }
                     else
                     {
-                        x = value;
+                        result = value;
                     }
                 }
                 else
                 {
-                    x = this.getDefault(index);
+                    result = this.getDefault(index);
                 }
             }
-            return x;
+            return result;
         }
 
         internal void close()
