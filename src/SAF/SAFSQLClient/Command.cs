@@ -39,20 +39,20 @@ namespace Mellaria.SAF.SAFSQLClient
         /// </summary>
         public static void op_DynamicAssignment<T>(Command c, string name, T value)
         {
-            var xx = c.cmd.Parameters.Add(new SqlParameter("@" + name, (object)value));
+            c.cmd.Parameters.Add(new SqlParameter("@" + name, value));
         }
 
         [System.Runtime.CompilerServices.IndexerName("Parameter")]
-        public Parameter this[string i]
+        public Parameter this[string name]
         {
             get
             {
                 // A missing name returns a fresh, unattached Parameter instead of throwing.
-                return this.cmd.Parameters.Contains(i) ? new Parameter(this.cmd.Parameters[i]) : new Parameter();
+                return this.cmd.Parameters.Contains(name) ? new Parameter(this.cmd.Parameters[name]) : new Parameter();
             }
             set
             {
-                var xx = this.cmd.Parameters.Add(value.param);
+                this.cmd.Parameters.Add(value.param);
             }
         }
 
@@ -69,7 +69,7 @@ namespace Mellaria.SAF.SAFSQLClient
 
         public void AddParameter(Parameter p)
         {
-            var xx = this.cmd.Parameters.Add(p.param);
+            this.cmd.Parameters.Add(p.param);
         }
 
         public void AddParameter(string name, TypeEnum typ, object value)
@@ -105,7 +105,7 @@ namespace Mellaria.SAF.SAFSQLClient
             // 14400 seconds is 4 hours, so long-running procedures are not cut off by the
             // 30-second default.
             this.cmd.CommandTimeout = 14400;
-            var tmp3 = this.cmd.ExecuteNonQuery();
+            this.cmd.ExecuteNonQuery();
         }
 
         public void ExecuteSQL(string q)
@@ -115,7 +115,7 @@ namespace Mellaria.SAF.SAFSQLClient
             this.cmd.CommandType = CommandType.Text;
             this.cmd.CommandText = q;
             this.cmd.CommandTimeout = 14400;
-            var tmp3 = this.cmd.ExecuteNonQuery();
+            this.cmd.ExecuteNonQuery();
         }
 
         public object ExecuteScalar(string q)
