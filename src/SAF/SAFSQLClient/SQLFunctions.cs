@@ -57,11 +57,11 @@ namespace Mellaria.SAF.SAFSQLClient
             {
                 // The comparer argument is ignored, so this gives the same order as
                 // CompareTo(FieldInfo).
-                FieldInfo objTuple = (FieldInfo)obj;
+                FieldInfo other = (FieldInfo)obj;
                 if (obj == null) return 1;  // 'this' is greater
                 int idx;
-                if((idx=string.CompareOrdinal(fieldName, objTuple.fieldName))!=0) return idx;
-                return string.CompareOrdinal(fieldDataType, objTuple.fieldDataType);
+                if((idx=string.CompareOrdinal(fieldName, other.fieldName))!=0) return idx;
+                return string.CompareOrdinal(fieldDataType, other.fieldDataType);
             }
 
             // -------------------------------------------------------------
@@ -162,16 +162,14 @@ namespace Mellaria.SAF.SAFSQLClient
         {
             FSharpOption<Object> s = ExecuteScalar(connStr, query);
 			// An F# None option is null at runtime.
-			if (s == null) { return (string)"";}
-			var x = ((FSharpOption<object>)(s)).Value;
-			var obj = (object)x;
+			if (s == null) { return "";}
+			var obj = s.Value;
 			if (obj != null)
 			{
 				var formattable = obj as System.IFormattable;
 				if (formattable != null)
 				{
-					IFormattable s1 = formattable;
-					return s1.ToString((string)null, (IFormatProvider)(object)CultureInfo.InvariantCulture);
+					return formattable.ToString(null, CultureInfo.InvariantCulture);
 				}
 				return obj.ToString();
 			}
