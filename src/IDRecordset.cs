@@ -42,7 +42,7 @@ namespace Mellaria
           this.ptr = 0;
         }
 
-        #region Intefaces Definitions
+        #region Interfaces Definitions
         void system.IDisposable.Dispose()
         {
           this.close();
@@ -71,7 +71,7 @@ namespace Mellaria
               int.Parse((value == null ?
                 "" :
                 value is IFormattable ?
-                   (value as IFormattable).ToString((string)null, (IFormatProvider)system.Globalization.CultureInfo.InvariantCulture)
+                   (value as IFormattable).ToString(null, system.Globalization.CultureInfo.InvariantCulture)
                    :
                    value.ToString()));
 
@@ -87,7 +87,7 @@ namespace Mellaria
 
         object IRecordset.get_DefaultValue(object field)
         {
-          return (object)0;
+          return 0;
         }
 
 
@@ -97,13 +97,7 @@ namespace Mellaria
         /// </summary>
         string IRecordset.get_StrField(object field)
         {
-          int index = this.fieldValue();
-          return (index == null ?
-            "" :
-            index is IFormattable ?
-               (index as IFormattable).ToString((string)null, (IFormatProvider)system.Globalization.CultureInfo.InvariantCulture)
-               :
-               index.ToString());
+          return this.fieldValue().ToString(null, system.Globalization.CultureInfo.InvariantCulture);
         }
 
         object IRecordset.Id
@@ -190,12 +184,11 @@ namespace Mellaria
 
         void IRecordset.Move(int offset, int start)
         {
-          int index = start >= 0 ? start : this.ptr;
-          int num = index + offset;
+          int from = start >= 0 ? start : this.ptr;
+          int target = from + offset;
           // Clamps the target to the range -1..cnt, so for example with cnt = 5, ptr = 3 and
           // offset 4 the result is 5, which is EOF.
-          int newValue = num >= 0 ? (num >= this.cnt ? this.cnt : num) : -1;
-          this.ptr = newValue;
+          this.ptr = target >= 0 ? (target >= this.cnt ? this.cnt : target) : -1;
         }
 
         void IRecordset.MoveFirst()
@@ -287,7 +280,7 @@ namespace Mellaria
           Dictionary<string, object> dictionary = new Dictionary<string, object>();
           // The current entry of the view, or 0 at BOF or EOF, as Id gives.
           dictionary.Add("ID", this.fieldValue());
-          return (IDictionary<string, object>)dictionary;
+          return dictionary;
         }
 
         void IRecordset.AddNew()
