@@ -474,7 +474,7 @@ namespace Recordsets
           RowIndex = @enum.Current;
           ProgramCounter = 2;
           string key = RowIndex.ToString(null, CultureInfo.InvariantCulture);
-          current = new Tuple<string, object>(key, (object)Recordset.rows[RowIndex]);
+          current = new Tuple<string, object>(key, Recordset.rows[RowIndex]);
           return 1;
         }
         ProgramCounter = 3;
@@ -603,7 +603,7 @@ namespace Recordsets
       // Reached only when the invariant-culture parse fails. Every comma becomes a dot before a
       // second try, so "3,5" parses as 3.5; a string with both separators, such as "1.234,5",
       // becomes "1.234.5" and still fails.
-      var normalized = (s.Replace(',', '.'));
+      var normalized = s.Replace(',', '.');
       var reparsed = tryParse.Invoke(normalized);
       if (reparsed.Item1) return reparsed.Item2;
       // When both attempts fail the original object is returned unchanged, not the string, so

@@ -44,11 +44,10 @@ namespace Mellaria.SAF.SAFSQLClient
             }
             else
             {
-                object varParam = c;
                 // A null c becomes "", which matches any s. Numbers format invariantly, so 1.5
                 // searches for "1.5".
-                string paramStr = (varParam != null) 
-                        ? (varParam as IFormattable)?.ToString(null, CultureInfo.InvariantCulture) ?? varParam.ToString()
+                string paramStr = (c != null) 
+                        ? (c as IFormattable)?.ToString(null, CultureInfo.InvariantCulture) ?? c.ToString()
                         : "";
                 return s.IndexOf(paramStr, StringComparison.OrdinalIgnoreCase) >= 0;
             }
@@ -81,11 +80,11 @@ namespace Mellaria.SAF.SAFSQLClient
             if(input == null) return null;
             // Spaces are removed and the text lowercased before the prefix test. So " ID = 42"
             // gives Some "42", and "ID=AbC" gives Some "abc".
-            string input1 = input.Replace(" ", "").ToLower();
-            return input1.Length >= 3 && string.Equals(
-                input1.Substring(0, 3),
+            string compact = input.Replace(" ", "").ToLower();
+            return compact.Length >= 3 && string.Equals(
+                compact.Substring(0, 3),
                 "id=")
-                    ? FSharpOption<string>.Some(input1.Substring(3))
+                    ? FSharpOption<string>.Some(compact.Substring(3))
                     : null;
         }
     }
