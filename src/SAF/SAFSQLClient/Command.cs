@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
-using sqlClient = System.Data.SqlClient;
 
 namespace Mellaria.SAF.SAFSQLClient
 {
@@ -12,21 +11,21 @@ namespace Mellaria.SAF.SAFSQLClient
     public class Command : IDisposable
     {
         internal bool dispose;
-        internal sqlClient.SqlConnection conn;
-        internal sqlClient.SqlCommand cmd;
+        internal SqlConnection conn;
+        internal SqlCommand cmd;
 
         /// <summary>
         /// Opens its own connection, closed by Close, and a command whose text is name.
         /// </summary>
         public Command(string connStr, string name)
         {
-            this.conn = new sqlClient.SqlConnection(connStr);
+            this.conn = new SqlConnection(connStr);
             this.conn.Open();
-            this.cmd = new sqlClient.SqlCommand(name, this.conn);
+            this.cmd = new SqlCommand(name, this.conn);
             this.dispose = true;
         }
 
-        internal sqlClient.SqlCommand InnerCommand
+        internal SqlCommand InnerCommand
         {
             get
             {
