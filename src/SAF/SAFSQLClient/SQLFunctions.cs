@@ -90,12 +90,12 @@ namespace Mellaria.SAF.SAFSQLClient
             public bool Equals(object obj, IEqualityComparer comp)
             {
                 if (obj == null) return false;
-                var tmp = obj as FieldInfo;
-                if ((object)tmp == null) return false;
+                var other = obj as FieldInfo;
+                if (other == null) return false;
                 // string.Equals is ordinal and case-sensitive, matching the ordinal ordering
                 // above.
-                return string.Equals(fieldName, tmp.fieldName)
-                        && string.Equals(fieldDataType, tmp.fieldDataType);
+                return string.Equals(fieldName, other.fieldName)
+                        && string.Equals(fieldDataType, other.fieldDataType);
             }
 
             public bool Equals(FieldInfo obj)
@@ -107,9 +107,9 @@ namespace Mellaria.SAF.SAFSQLClient
 
             public sealed override bool Equals(object obj)
             {
-                var tmp = obj as FieldInfo;
-                return ((object)tmp != null)
-                        && this.Equals(tmp);
+                var other = obj as FieldInfo;
+                return (other != null)
+                        && this.Equals(other);
             }
         }
 
